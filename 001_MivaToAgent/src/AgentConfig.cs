@@ -1,0 +1,6 @@
+namespace MivaTo.Agent;
+
+public class AgentConfig
+{
+    public int Port { get; set; } = 52369;
+}

@@ -1,0 +1,23 @@
+using System.Text.Json;
+
+namespace MivaTo.Agent.Models
+{
+    public partial class AccountDto
+    {
+        public override int GetHashCode()
+            => (ServerUrl + UserName).GetHashCode();
+
+        public override bool Equals(object obj)
+            => GetHashCode() == obj?.GetHashCode();
+
+        public string AccessToken { get; set; }
+        public string AccessTokeExpirationUtcDateTime { get; set; }
+        public bool IsDefault { get; set; }
+        public string RefreshToken { get; set; }
+        public string RefreshTokenExpirationUtcDateTime { get; set; }
+        public string ServerUrl { get; set; }
+        public string UserName { get; set; }
+        public Tenant[] Tenants { get; set; } = [];
+    }
+
+}
