@@ -324,7 +324,7 @@ public sealed class AgentHttpServer : IDisposable
         response.StatusCode = statusCode;
         response.ContentType = "application/json";
         response.ContentLength64 = data.Length;
-        await response.OutputStream.WriteAsync(data);
+        await response.OutputStream.WriteAsync(data, 0, data.Length);
         response.Close();
     }
 

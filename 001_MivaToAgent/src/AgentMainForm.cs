@@ -29,21 +29,21 @@ public sealed class AgentMainForm : Form
         ContextMenuStrip menu = new ContextMenuStrip();
         menu.Items.Add($"MivaTo Agent  (port {_port})").Enabled = false;
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("Show Status", StockBitmap(StockIconId.Info), (_, _) => ShowStatus());
-        menu.Items.Add("Show Logs", StockBitmap(StockIconId.DocumentNoAssociation), (_, _) => ShowLogs());
-        menu.Items.Add("Open Folder", StockBitmap(StockIconId.FolderOpen), (_, _) => OpenDownloadsFolder());
-        menu.Items.Add("Check For Updates", StockBitmap(StockIconId.Software), async (_, _) =>
+        menu.Items.Add("Show Status", StockBitmap(SystemIcons.Information), (_, _) => ShowStatus());
+        menu.Items.Add("Show Logs", StockBitmap(SystemIcons.Application), (_, _) => ShowLogs());
+        menu.Items.Add("Open Folder", StockBitmap(SystemIcons.WinLogo), (_, _) => OpenDownloadsFolder());
+        menu.Items.Add("Check For Updates", StockBitmap(SystemIcons.Shield), async (_, _) =>
             {
                 try
                 {
-                    await UpdateChecker.CheckAsync(this, manual: false);
+                    await UpdateChecker.CheckAsync(this, manual: true);
                 }
                 catch (Exception ex)
                 {
                     AppLogger.Error("Unexpected error during update check", ex);
                 }
             });
-        menu.Items.Add("Exit", StockBitmap(StockIconId.Delete), (_, _) => RealExit());
+        menu.Items.Add("Exit", StockBitmap(SystemIcons.Error), (_, _) => RealExit());
 
         _trayIcon = new NotifyIcon
         {
@@ -73,7 +73,7 @@ public sealed class AgentMainForm : Form
         await Task.Delay(TimeSpan.FromSeconds(5));
         try
         {
-            await UpdateChecker.CheckAsync(null, true);
+            await UpdateChecker.CheckAsync(null, false);
         }
         catch (Exception ex)
         {
@@ -114,9 +114,8 @@ public sealed class AgentMainForm : Form
             "MivaTo Agent", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    private static Bitmap StockBitmap(StockIconId id)
+    private static Bitmap StockBitmap(Icon icon)
     {
-        using Icon icon = SystemIcons.GetStockIcon(id, StockIconOptions.Small);
         return icon.ToBitmap();
     }
 

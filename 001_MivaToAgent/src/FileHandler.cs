@@ -124,12 +124,12 @@ public static class FileHandler
         string fileName = DetermineFileName(response, url);
         string filePath = GetUniqueFilePath(DownloadsFolder, fileName);
 
-        await using var src = await response.Content.ReadAsStreamAsync();
-        await using var dest = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 81920, useAsync: true);
+        using var src = await response.Content.ReadAsStreamAsync();
+        using var dest = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 81920, useAsync: true);
         var buf = new byte[81920];
         int read;
-        while ((read = await src.ReadAsync(buf)) > 0)
-            await dest.WriteAsync(buf.AsMemory(0, read));
+        while ((read = await src.ReadAsync(buf, 0, buf.Length)) > 0)
+            await dest.WriteAsync(buf, 0, read);
 
         return (filePath, serverFilePath);
     }
@@ -277,7 +277,7 @@ public static class FileHandler
     private static string? ExtractExecutablePath(string command)
     {
         command = command.Trim();
-        if (command.StartsWith('"'))
+        if (command.StartsWith("\""))
         {
             var end = command.IndexOf('"', 1);
             return end > 0 ? command[1..end] : null;
@@ -334,7 +334,7 @@ public static class FileHandler
     public static RegistrationResult Register()
     {
         AppLogger.Info("Registering mivato:// protocol");
-        var exePath = Environment.ProcessPath;
+        var exePath = Application.ExecutablePath;
         if (string.IsNullOrWhiteSpace(exePath))
         {
             AppLogger.Warn("Register failed: cannot determine executable path");

@@ -88,10 +88,10 @@ public class LoggingForm : Form
             // writing. An IOException leaves the previous text on screen.
             using (var fs = new FileStream(todayFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(fs))
-                lines = reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                lines = reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
             if (lines.Length > 1000)
-                lines = lines[^1000..];
+                lines = lines.Skip(lines.Length - 1000).ToArray();
             textBoxLogging.Text = string.Join(Environment.NewLine, lines);
             // Moving the caret to the end and scrolling keeps the newest line in view.
             textBoxLogging.SelectionStart = textBoxLogging.Text.Length;

@@ -12,6 +12,7 @@ internal static class Program
 
         AgentConfig config = LoadConfig();
         AppLogger.Info($"Config loaded. Port: {config.Port}");
+        UpdateChecker.UpdateUrl = config.UpdateUrl;
 
         Application.Run(new AgentMainForm(config.Port));
         AppLogger.Info("Application stopped");
@@ -34,6 +35,7 @@ internal static class Program
             return new AgentConfig
             {
                 Port = port,
+                UpdateUrl = agentElement.TryGetProperty("UpdateUrl", out JsonElement urlElement) ? urlElement.GetString() : null,
             };
         }
 

@@ -72,7 +72,7 @@ namespace MivaTo.InterviewRunner
         }
     }
 
-    internal static class ApplicationConfiguration
+    public static class ApplicationConfiguration
     {
         /// <summary>
         /// Must run before any window is created.
@@ -81,7 +81,6 @@ namespace MivaTo.InterviewRunner
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
         }
     }
 }

@@ -18,6 +18,15 @@ namespace MivaTo.Agent.Models
         public string ServerUrl { get; set; }
         public string UserName { get; set; }
         public Tenant[] Tenants { get; set; } = [];
+        public string FolderIdentifier { get; set; }
+
+        public class Tenant
+        {
+            public string AccountIdentifier { get; set; }
+            public string AccountName { get; set; }
+            public bool IsPrimary { get; set; }
+            public string DriveLetter { get; set; }
+        }
     }
 
 }
