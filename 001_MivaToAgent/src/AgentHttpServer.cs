@@ -149,6 +149,7 @@ public sealed class AgentHttpServer : IDisposable
             return new { status = "error", code = 5, error = "Missing required JSON property: accessToken" };
         }
 
+        server_url = server_url.TrimEnd('/').ToLower() + "/";
         AccessTokenRegistryStorage.UpsertAccessToken(new MivaTo.Agent.Models.AccessTokenDto
         {            
             ServerUrl = server_url,

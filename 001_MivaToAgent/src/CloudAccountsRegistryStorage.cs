@@ -258,7 +258,7 @@ namespace MivaTo.Agent
             if (CheckIfCorrectVersion())
                 return;
             ClearRegistryData();
-            using (var rk = Registry.CurrentUser.OpenSubKey(registryPathBase, true))
+            using (var rk = Registry.CurrentUser.CreateSubKey(registryPathBase))
             {
                 if (rk == null)
                     return;
