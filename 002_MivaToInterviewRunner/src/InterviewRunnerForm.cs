@@ -164,8 +164,8 @@ namespace MivaTo.InterviewRunner
         protected virtual void RestoreWindowPositioning()
         {
             var loadedSettings = LoadFormSettings();
-            // With no stored settings nothing changes; rejected bounds only switch the start
-            // position to centered.
+            // With no stored settings nothing changes; rejected bounds centre the window instead.
+            // The window is already placed at Shown, so it is moved rather than given a StartPosition.
             if (loadedSettings != null)
             {
                 var desiredFormRectangle = new Rectangle(loadedSettings.X, loadedSettings.Y, loadedSettings.Width, loadedSettings.Height);
@@ -178,7 +178,7 @@ namespace MivaTo.InterviewRunner
                 }
                 else
                 {
-                    this.StartPosition = FormStartPosition.CenterScreen;
+                    this.CenterToScreen();
                 }
             }
         }

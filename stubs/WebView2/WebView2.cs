@@ -43,7 +43,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             e.Graphics.Clear(DefaultBackgroundColor);
             TextRenderer.DrawText(e.Graphics, "WebView2 stand-in (no browser runtime): " + Text, Font, ClientRectangle, Color.Black,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
 
         void ISupportInitialize.BeginInit() { }
