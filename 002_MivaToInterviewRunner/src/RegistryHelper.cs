@@ -11,24 +11,16 @@ namespace MivaTo.InterviewRunner
         private const string CloudAccountsPath = @"Software\ralraRio\MivaTo\DesktopConnectedClouds";
 
         /// <summary>
-        /// Takes a path that starts with the hive name, e.g. "HKEY_CURRENT_USER\Software\…\". Callers
-        /// set, create or delete under the key they get, so it is handed back writable and is
-        /// created when missing.
+        /// Takes a path under "HKEY_CURRENT_USER\" (a trailing backslash allowed). Callers set, create
+        /// or delete under the key they get, so it is handed back writable and is created when missing.
         /// </summary>
         public static RegistryKey GetRegistryKey(string path, bool writable, bool createSubkey)
         {
-            int separator = path.IndexOf('\\');
-            string hive = separator < 0 ? path : path.Substring(0, separator);
-            string subPath = separator < 0 ? "" : path.Substring(separator + 1).TrimEnd('\\');
+            const string hive = @"HKEY_CURRENT_USER\";
+            if (!path.StartsWith(hive, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("Not a HKEY_CURRENT_USER path: " + path, nameof(path));
 
-            RegistryKey root = hive.ToUpperInvariant() switch
-            {
-                "HKEY_CURRENT_USER" => Registry.CurrentUser,
-                "HKEY_CLASSES_ROOT" => Registry.ClassesRoot,
-                _ => throw new ArgumentException("Unsupported registry hive: " + hive, nameof(path)),
-            };
-
-            return subPath.Length == 0 ? root : root.CreateSubKey(subPath);
+            return Registry.CurrentUser.CreateSubKey(path.Substring(hive.Length).TrimEnd('\\'));
         }
 
         /// <summary>

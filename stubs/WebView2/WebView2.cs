@@ -67,6 +67,5 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2InitializationCompletedEventArgs : EventArgs
     {
-        public bool IsSuccess => true;
     }
 }

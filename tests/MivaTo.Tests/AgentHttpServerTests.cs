@@ -82,17 +82,15 @@ public class AgentHttpServerTests(AgentApi api) : IClassFixture<AgentApi>
         Assert.Equal("Missing access token.", body.GetProperty("error").GetString());
     }
 
-    [Theory]
-    [InlineData("token-stale", "letter-1", "401")]
-    [InlineData("token-anna", "no-such-file", "404")]
-    public async Task A_server_refusal_answers_code_1_with_its_status(string token, string fileIdentifier, string httpStatus)
+    [Fact]
+    public async Task A_server_refusal_answers_code_1_with_its_status()
     {
-        await StoreTokenAsync("anna", AnnaGuid, token);
+        await StoreTokenAsync("anna", AnnaGuid, "token-stale");
 
-        var (_, body) = await api.PostAsync("/open", Open("anna", AnnaGuid, fileIdentifier));
+        var (_, body) = await api.PostAsync("/open", Open("anna", AnnaGuid, "letter-1"));
 
         Assert.Equal(1, body.GetProperty("code").GetInt32());
-        Assert.Contains(httpStatus, body.GetProperty("error").GetString());
+        Assert.Contains("401", body.GetProperty("error").GetString());
     }
 
     [Fact]

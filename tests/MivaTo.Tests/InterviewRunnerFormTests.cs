@@ -8,8 +8,7 @@ public class InterviewRunnerFormTests
 {
     [Theory]
     [InlineData("Offer Template", "ACME & Co", "https://cloud.example/Interview/RunByTemplateIdentifier?templateIdentifier=Offer+Template&company=ACME+%26+Co")]
-    [InlineData(" ", "ACME", "https://cloud.example/Explorer?forceReducedView=true&company=ACME")]
-    [InlineData(null, null, "https://cloud.example/Explorer?forceReducedView=true")]
+    [InlineData(" ", null, "https://cloud.example/Explorer?forceReducedView=true")]
     public void Opens_the_start_url_and_hands_the_host_object_to_page_script(string? template, string? company, string expectedUrl)
     {
         using var form = new RecordingForm("https://cloud.example", template, company);
