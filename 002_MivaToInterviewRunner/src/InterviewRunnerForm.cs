@@ -32,13 +32,12 @@ namespace MivaTo.InterviewRunner
 
         public InterviewRunnerForm(string cloudBaseUrl, string templateIdentifier = null, string company = null)
         {
-            // These handlers are attached before InitializeComponent, but the size set there is
-            // not saved because the form is not visible yet.
-            this.SizeChanged += new EventHandler(OnSizeOrPositionChanged);
-            this.LocationChanged += new EventHandler(OnSizeOrPositionChanged);
-
+            // These handlers are attached at Shown, so the placement made while showing the window
+            // (which Mono raises with Visible already true) is not saved over the stored bounds.
             this.Shown += (sender, e) =>
             {
+                this.SizeChanged += new EventHandler(OnSizeOrPositionChanged);
+                this.LocationChanged += new EventHandler(OnSizeOrPositionChanged);
                 RestoreWindowPositioning();
             };
 

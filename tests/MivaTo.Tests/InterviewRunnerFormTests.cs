@@ -82,23 +82,8 @@ public class InterviewRunnerFormTests
         }
     }
 
-    /// <summary>
-    /// Mono sets Visible before it places a new window, so its first placement is saved over the stored
-    /// bounds before Shown reads them; Windows places the window while it is still hidden. This form
-    /// drops the changes raised before Shown, as Windows never raises them.
-    /// </summary>
-    private class PlacementForm : InterviewRunnerForm
-    {
-        private bool _shown;
-
-        public PlacementForm() : base("https://cloud.example") => Shown += (_, _) => _shown = true;
-
-        protected override void OnSizeOrPositionChanged(object? sender, EventArgs e)
-        {
-            if (_shown)
-                base.OnSizeOrPositionChanged(sender, e);
-        }
-    }
+    // Each type keeps its own stored bounds.
+    private class PlacementForm() : InterviewRunnerForm("https://cloud.example");
 
     private class OffScreenForm : PlacementForm;
 }
