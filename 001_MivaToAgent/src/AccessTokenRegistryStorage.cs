@@ -31,7 +31,7 @@ public static class AccessTokenRegistryStorage
 
         string subkeyName = $"{upsertedAccount.ServerUrl}/{upsertedAccount.AccountIdentifier}/{upsertedAccount.Username}/".ToLower();
 
-        RegistryKey registryKey = RegistryHelper
+        using RegistryKey registryKey = RegistryHelper
             .GetRegistryKey(
                 @"HKEY_CURRENT_USER\" + registryPathBase + @"\",
                 writable: false,
@@ -39,7 +39,7 @@ public static class AccessTokenRegistryStorage
 
         registryKey.DeleteSubKeyTree(subkeyName, throwOnMissingSubKey: false);
 
-        RegistryKey subregistryKey = RegistryHelper
+        using RegistryKey subregistryKey = RegistryHelper
             .GetRegistryKey(
                 $"HKEY_CURRENT_USER\\{registryPathBase}\\{subkeyName}\\",
                 writable: false,
@@ -59,7 +59,7 @@ public static class AccessTokenRegistryStorage
 
         try
         {
-            RegistryKey? keyPath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPathBase);
+            using RegistryKey? keyPath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPathBase);
 
             if (keyPath != null)
             {
@@ -68,7 +68,7 @@ public static class AccessTokenRegistryStorage
                 foreach (string subKeyEntry in subKeyEntries)
                 {
                     string s = registryPathBase + "\\" + subKeyEntry + "\\";
-                    RegistryKey? keySubpath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(s);
+                    using RegistryKey? keySubpath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(s);
 
                     if (keySubpath != null)
                     {

@@ -22,10 +22,10 @@ namespace MivaTo.Agent
                 .Where(c => string.Equals(c.UserName, upsertedAccount.UserName, StringComparison.CurrentCultureIgnoreCase))
                 .FirstOrDefault();
 
-            var serverRegistryKey = RegistryHelper.GetRegistryKey($"HKEY_CURRENT_USER\\{registryPathBase}\\{upsertedAccount.ServerUrl}\\", false, false);
+            using var serverRegistryKey = RegistryHelper.GetRegistryKey($"HKEY_CURRENT_USER\\{registryPathBase}\\{upsertedAccount.ServerUrl}\\", false, false);
             serverRegistryKey.DeleteSubKeyTree(upsertedAccount.UserName, false);
 
-            var rK = serverRegistryKey.CreateSubKey(upsertedAccount.UserName);
+            using var rK = serverRegistryKey.CreateSubKey(upsertedAccount.UserName);
             rK.SetValue("AccessToken", upsertedAccount.AccessToken, RegistryValueKind.String);
             rK.SetValue("AccessTokenExpirationUtcDateTime", upsertedAccount.AccessTokeExpirationUtcDateTime);
             rK.SetValue("RefreshToken", upsertedAccount.RefreshToken, RegistryValueKind.String);
@@ -46,7 +46,7 @@ namespace MivaTo.Agent
                 var currentTenant = currentAccount?.Tenants
                     .Where(t => string.Equals(t.AccountIdentifier, mutatedTenant.AccountIdentifier, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
 
-                var trK = rK.CreateSubKey(mutatedTenant.AccountIdentifier);
+                using var trK = rK.CreateSubKey(mutatedTenant.AccountIdentifier);
                 trK.SetValue("AccountName", mutatedTenant.AccountName, RegistryValueKind.String);
                 trK.SetValue("AccountIdentifier", mutatedTenant.AccountIdentifier, RegistryValueKind.String);
                 trK.SetValue("IsPrimary", mutatedTenant.IsPrimary, RegistryValueKind.String);
@@ -86,7 +86,7 @@ namespace MivaTo.Agent
 
             try
             {
-                var mainRk = Registry.CurrentUser.OpenSubKey(registryPathBase);
+                using var mainRk = Registry.CurrentUser.OpenSubKey(registryPathBase);
                 if (mainRk != null)
                 {
                     var serverKeyNames = mainRk.GetSubKeyNames();
@@ -94,14 +94,14 @@ namespace MivaTo.Agent
                     foreach (var serverKeyName in serverKeyNames)
                     {
                         var serverPath = registryPathBase + "\\" + serverKeyName + "\\";
-                        var serverRk = Registry.CurrentUser.OpenSubKey(serverPath);
+                        using var serverRk = Registry.CurrentUser.OpenSubKey(serverPath);
 
                         var accountKeyNames = serverRk.GetSubKeyNames();
 
                         foreach (var accountKeyName in accountKeyNames)
                         {
                             var accountPath = serverPath + accountKeyName + "\\";
-                            var accountRk = Registry.CurrentUser.OpenSubKey(accountPath);
+                            using var accountRk = Registry.CurrentUser.OpenSubKey(accountPath);
 
                             var accessTokenExpirationUtcDateTime = (string)accountRk.GetValue("AccessTokenExpirationUtcDateTime");
 
@@ -122,7 +122,7 @@ namespace MivaTo.Agent
                             foreach (var tenantKeyName in tenantKeyNames)
                             {
                                 var tenantPath = accountPath + tenantKeyName + "\\";
-                                var tenantRk = Registry.CurrentUser.OpenSubKey(tenantPath);
+                                using var tenantRk = Registry.CurrentUser.OpenSubKey(tenantPath);
                                 tenants.Add(new AccountDto.Tenant
                                 {
                                     AccountIdentifier = tenantKeyName,
@@ -142,6 +142,7 @@ namespace MivaTo.Agent
                 if (!result.Any(account => account.IsDefault) && result.Count > 0)
                 {
                     SetDefault(result[0], true);
+                    result[0].IsDefault = true;
                 }
             }
             catch (Exception)

@@ -205,8 +205,9 @@ public static class FileHandler
         var psi = new ProcessStartInfo { FileName = filePath, UseShellExecute = true };
         try
         {
+            // Null means no new process: an application that was already running took the file.
             if (Process.Start(psi) == null)
-                throw new InvalidOperationException("Process.Start returned null — no handler registered for this file type.");
+                AppLogger.Info("Opened by an already running application: " + filePath);
         }
         catch (System.ComponentModel.Win32Exception ex)
         {
@@ -375,7 +376,9 @@ public static class FileHandler
         AppLogger.Info("Unregistering mivato:// protocol");
         try
         {
-            bool existed = Registry.ClassesRoot.OpenSubKey("mivato") != null;
+            bool existed;
+            using (var existing = Registry.ClassesRoot.OpenSubKey("mivato"))
+                existed = existing != null;
             Registry.ClassesRoot.DeleteSubKeyTree("mivato", throwOnMissingSubKey: false);
             var message = existed ? "Unregistered." : "Was not registered.";
             AppLogger.Info($"Unregister result: {message}");

@@ -58,7 +58,7 @@ internal static class Program
         }
 
         using FileStream stream = File.OpenRead(path: "appsettings.json");
-        JsonDocument root = JsonDocument.Parse(stream);
+        using JsonDocument root = JsonDocument.Parse(stream);
 
         if (root.RootElement.TryGetProperty("Agent", out JsonElement agentElement) &&
             agentElement.TryGetProperty("Port", out JsonElement portElement) &&

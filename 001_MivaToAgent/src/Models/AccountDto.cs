@@ -8,7 +8,7 @@ namespace MivaTo.Agent.Models
             => (ServerUrl + UserName).GetHashCode();
 
         public override bool Equals(object obj)
-            => GetHashCode() == obj?.GetHashCode();
+            => obj is AccountDto other && ServerUrl == other.ServerUrl && UserName == other.UserName;
 
         public string AccessToken { get; set; }
         public string AccessTokeExpirationUtcDateTime { get; set; }
