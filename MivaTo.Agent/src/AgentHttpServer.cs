@@ -13,13 +13,14 @@ public sealed class AgentHttpServer : IDisposable
     private static readonly HttpClient Http;
     static AgentHttpServer()
     {
-        HttpClient http = new HttpClient(new HttpClientHandler
+        Http = new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = true,
             MaxAutomaticRedirections = 10
-        });
-        http.Timeout = TimeSpan.FromMinutes(10);
-        Http = http;
+        })
+        {
+            Timeout = TimeSpan.FromMinutes(10)
+        };
     }
 
     public AgentHttpServer(int port)
@@ -41,8 +42,7 @@ public sealed class AgentHttpServer : IDisposable
         {
             try
             {
-                HttpListenerContext context = await _listener.GetContextAsync().ConfigureAwait(continueOnCapturedContext: false);
-                HttpListenerContext ctx = context;
+                HttpListenerContext ctx = await _listener.GetContextAsync().ConfigureAwait(continueOnCapturedContext: false);
                 _ = Task.Run(() => HandleAsync(ctx));
             }
             catch (HttpListenerException) when (_cts.IsCancellationRequested)
@@ -72,7 +72,7 @@ public sealed class AgentHttpServer : IDisposable
             }
             else
             {
-                var body = (method switch
+                var body = method switch
                 {
                     "POST" when path == "/open" => await HandleOpenFilePostAsync(ctx.Request),
                     "POST" when path == "/token" => await HandleTokenAsync(ctx.Request),
@@ -80,7 +80,7 @@ public sealed class AgentHttpServer : IDisposable
                     "POST" when path == "/unregister" => HandleUnregister(),
                     "GET" when path == "/health" => new { status = "ok" },
                     _ => null,
-                });
+                };
 
                 if (body == null)
                 {
@@ -150,7 +150,7 @@ public sealed class AgentHttpServer : IDisposable
         }
 
         server_url = server_url.TrimEnd('/').ToLower() + "/";
-        AccessTokenRegistryStorage.UpsertAccessToken(new MivaTo.Agent.Models.AccessTokenDto
+        AccessTokenRegistryStorage.UpsertAccessToken(new AccessTokenDto
         {            
             ServerUrl = server_url,
             Username = username,
@@ -209,10 +209,10 @@ public sealed class AgentHttpServer : IDisposable
         // Download document from the MivaTo server.
         string url = server_url + "api/agent/download?fileIdentifier=" + fileIdentifier;
 
-        var requestBody2 =
+        var downloadRequestBody =
             new { OutlookId = fileIdentifier, AccessToken = accessToken.AccessToken };
 
-        FileHandlerResult result = await FileHandler.DownloadFileAsync(url, requestBody2);
+        FileHandlerResult result = await FileHandler.DownloadFileAsync(url, downloadRequestBody);
 
         if (!result.Success)
         {

@@ -37,27 +37,24 @@ internal static class AppLogger
     private static void Write(string level, string message, EventLogEntryType eventLogType)
     {
         var line = $"{DateTime.Now:HH:mm:ss.fff} [{level}] {message}";
-        bool filewritten = false;
+        bool fileWritten = false;
 
         lock (_lock)
         {
             // Daily file log - always writable as long as the exe can create C:\ProgramData\MivaTo\Agent
-            bool fileLogSucceeded = false;
             try
             {
                 string logPath = Path.Combine(LogDir, $"{DateTime.Now:yyyy-MM-dd}.log");
                 File.AppendAllText(logPath, line + Environment.NewLine);
-                fileLogSucceeded = true;
+                fileWritten = true;
             }
             catch
             {
                 // File write failed (e.g. wrong folder permissions) — Event Log will still capture it.
             }
-
-            filewritten = fileLogSucceeded;
         }
 
-        if (!filewritten) 
+        if (!fileWritten)
             if (_eventLogAvailable)
             {
                 try { EventLog.WriteEntry(EventSourceName, "[file log unavailable] " + line, eventLogType); } catch { }
