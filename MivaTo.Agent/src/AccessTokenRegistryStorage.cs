@@ -59,25 +59,25 @@ public static class AccessTokenRegistryStorage
 
         try
         {
-            using RegistryKey? keyPath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPathBase);
+            using RegistryKey? baseKey = Registry.CurrentUser.OpenSubKey(registryPathBase);
 
-            if (keyPath != null)
+            if (baseKey != null)
             {
-                string[] subKeyEntries = keyPath.GetSubKeyNames();
+                string[] subKeyEntries = baseKey.GetSubKeyNames();
 
                 foreach (string subKeyEntry in subKeyEntries)
                 {
-                    string s = registryPathBase + "\\" + subKeyEntry + "\\";
-                    using RegistryKey? keySubpath = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(s);
+                    string subKeyPath = registryPathBase + "\\" + subKeyEntry + "\\";
+                    using RegistryKey? subKey = Registry.CurrentUser.OpenSubKey(subKeyPath);
 
-                    if (keySubpath != null)
+                    if (subKey != null)
                     {
                         AccessTokenDto accountEntry = new AccessTokenDto
                         {
-                            AccessToken = (string)keySubpath.GetValue("AccessToken"),
-                            ServerUrl = (string)keySubpath.GetValue("ServerUrl"),
-                            Username = (string)keySubpath.GetValue("UserName"),
-                            AccountIdentifier = (string)keySubpath.GetValue("AccountIdentifier"),
+                            AccessToken = (string)subKey.GetValue("AccessToken"),
+                            ServerUrl = (string)subKey.GetValue("ServerUrl"),
+                            Username = (string)subKey.GetValue("UserName"),
+                            AccountIdentifier = (string)subKey.GetValue("AccountIdentifier"),
                         };
 
                         entries.Add(accountEntry);

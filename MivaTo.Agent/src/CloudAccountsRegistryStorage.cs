@@ -25,19 +25,19 @@ namespace MivaTo.Agent
             using var serverRegistryKey = RegistryHelper.GetRegistryKey($"HKEY_CURRENT_USER\\{registryPathBase}\\{upsertedAccount.ServerUrl}\\", false, false);
             serverRegistryKey.DeleteSubKeyTree(upsertedAccount.UserName, false);
 
-            using var rK = serverRegistryKey.CreateSubKey(upsertedAccount.UserName);
-            rK.SetValue("AccessToken", upsertedAccount.AccessToken, RegistryValueKind.String);
-            rK.SetValue("AccessTokenExpirationUtcDateTime", upsertedAccount.AccessTokeExpirationUtcDateTime);
-            rK.SetValue("RefreshToken", upsertedAccount.RefreshToken, RegistryValueKind.String);
-            rK.SetValue("RefreshTokenExpirationUtcDateTime", upsertedAccount.RefreshTokenExpirationUtcDateTime);
-            rK.SetValue("ServerUrl", upsertedAccount.ServerUrl, RegistryValueKind.String);
-            rK.SetValue("UserName", upsertedAccount.UserName, RegistryValueKind.String);
+            using var accountKey = serverRegistryKey.CreateSubKey(upsertedAccount.UserName);
+            accountKey.SetValue("AccessToken", upsertedAccount.AccessToken, RegistryValueKind.String);
+            accountKey.SetValue("AccessTokenExpirationUtcDateTime", upsertedAccount.AccessTokeExpirationUtcDateTime);
+            accountKey.SetValue("RefreshToken", upsertedAccount.RefreshToken, RegistryValueKind.String);
+            accountKey.SetValue("RefreshTokenExpirationUtcDateTime", upsertedAccount.RefreshTokenExpirationUtcDateTime);
+            accountKey.SetValue("ServerUrl", upsertedAccount.ServerUrl, RegistryValueKind.String);
+            accountKey.SetValue("UserName", upsertedAccount.UserName, RegistryValueKind.String);
             var isDefault = false;
             if (currentAccounts.Length == 0)
                 isDefault = true;
             else
                 isDefault = currentAccount?.IsDefault ?? false;
-            rK.SetValue("IsDefault", isDefault, RegistryValueKind.String);
+            accountKey.SetValue("IsDefault", isDefault, RegistryValueKind.String);
 
             //try saving tenants
             for (var i = 0; i < upsertedAccount.Tenants.Length; i++)
@@ -46,12 +46,12 @@ namespace MivaTo.Agent
                 var currentTenant = currentAccount?.Tenants
                     .Where(t => string.Equals(t.AccountIdentifier, mutatedTenant.AccountIdentifier, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
 
-                using var trK = rK.CreateSubKey(mutatedTenant.AccountIdentifier);
-                trK.SetValue("AccountName", mutatedTenant.AccountName, RegistryValueKind.String);
-                trK.SetValue("AccountIdentifier", mutatedTenant.AccountIdentifier, RegistryValueKind.String);
-                trK.SetValue("IsPrimary", mutatedTenant.IsPrimary, RegistryValueKind.String);
+                using var tenantKey = accountKey.CreateSubKey(mutatedTenant.AccountIdentifier);
+                tenantKey.SetValue("AccountName", mutatedTenant.AccountName, RegistryValueKind.String);
+                tenantKey.SetValue("AccountIdentifier", mutatedTenant.AccountIdentifier, RegistryValueKind.String);
+                tenantKey.SetValue("IsPrimary", mutatedTenant.IsPrimary, RegistryValueKind.String);
                 var driveLetter = currentTenant == null ? GetNextAvailableDriveLetter() : currentTenant.DriveLetter;
-                trK.SetValue("DriveLetter", driveLetter, RegistryValueKind.String);
+                tenantKey.SetValue("DriveLetter", driveLetter, RegistryValueKind.String);
                 mutatedTenant.DriveLetter = driveLetter;
             }
 
@@ -103,12 +103,10 @@ namespace MivaTo.Agent
                             var accountPath = serverPath + accountKeyName + "\\";
                             using var accountRk = Registry.CurrentUser.OpenSubKey(accountPath);
 
-                            var accessTokenExpirationUtcDateTime = (string)accountRk.GetValue("AccessTokenExpirationUtcDateTime");
-
                             var dto = new AccountDto
                             {
                                 AccessToken = (string)accountRk.GetValue("AccessToken"),
-                                AccessTokeExpirationUtcDateTime = accessTokenExpirationUtcDateTime,
+                                AccessTokeExpirationUtcDateTime = (string)accountRk.GetValue("AccessTokenExpirationUtcDateTime"),
                                 ServerUrl = (string)accountRk.GetValue("ServerUrl"),
                                 UserName = accountKeyName,
                                 IsDefault = GetRegistryBoolValue(accountRk, "IsDefault")
@@ -237,7 +235,7 @@ namespace MivaTo.Agent
             {
                 if (rk != null)
                 {
-                    var subKeyNames = rk.GetSubKeyNames().Select(k => k).ToList();
+                    var subKeyNames = rk.GetSubKeyNames().ToList();
                     foreach (var subKeyName in subKeyNames)
                     {
                         rk.DeleteSubKeyTree(subKeyName);
